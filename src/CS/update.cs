@@ -360,7 +360,7 @@ namespace OnlineScanner.Core
             return a > b;
         }
 
-        private static DateTime ParseVersionDate(string version)
+        internal static DateTime ParseVersionDate(string version)
         {
             // Package versions are YYYY.M.D - keep the bases-date notion for the report.
             var parts = (version ?? "").Split('.');

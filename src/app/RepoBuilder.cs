@@ -21,7 +21,7 @@ namespace OnlineScanner.Core
         // Plik jest pakowany gdy gzip-em da mniej niz 97% rozmiaru.
         private const double MinGain = 0.97;
 
-        private static readonly string[] Brands = { "telsavel", "renmerio" };
+        internal static readonly string[] Brands = { "telsavel", "renmerio" };
         private static readonly Regex BlobName = new Regex(@"^([0-9a-f]{64})\.(gz|raw)$", RegexOptions.CultureInvariant);
         private static readonly Regex VariantFile = new Regex(@"^((telsavel|renmerio)-(x86|x64)\.(json|sig)|index\.sig)$", RegexOptions.CultureInvariant);
         private static readonly UTF8Encoding Utf8 = new UTF8Encoding(false);

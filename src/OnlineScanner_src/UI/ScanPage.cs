@@ -71,9 +71,9 @@ namespace OnlineScanner.UI
             _cts = new CancellationTokenSource();
             var ct = _cts.Token;
             IProgress<ScanProgress> prog = new Progress<ScanProgress>(p => _pending = p);
-            IScanBackend backend = AppConfig.MockScan ? (IScanBackend)new MockScanBackend() : new BorutaScanBackend();
+            IScanBackend backend = AppConfig.MockScan ? (IScanBackend)new MockScanBackend() : new EngineScanBackend();
             var session = new ScanSession(backend);
-            Task.Factory.StartNew(() => session.Run(items, prog, ct), ct)
+            Task.Factory.StartNew(() => session.Run(items, prog, ct), ct, TaskCreationOptions.None, TaskScheduler.Default)
                 .ContinueWith(t =>
                 {
                     _sw.Stop();

@@ -59,7 +59,7 @@ namespace OnlineScanner.Branding
                 Accent = Color.FromArgb(0xEE, 0x22, 0x00),
                 AccentDark = Color.FromArgb(0x8C, 0x12, 0x00),
                 Secondary = Color.FromArgb(0xFF, 0x8A, 0x3D),
-                UpdateBaseUrl = "https://updates.example/SO",
+                UpdateBaseUrl = System.Environment.GetEnvironmentVariable("CYMENEX_ONLINE_UPDATE_URL") ?? "https://updates.example/SO",
                 SupportUrl = "https://support.example/pomoc",
                 LegacyScannerUrl = "https://downloads.example/skaner-online/",
                 TelemetryProduct = "cymenex_vir online B",

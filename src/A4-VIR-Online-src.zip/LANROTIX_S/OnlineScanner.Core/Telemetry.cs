@@ -8,7 +8,7 @@ namespace OnlineScanner.Core
 {
     public static class Telemetry
     {
-        private const string PingUrl = "http://ping-service.example:443/ping";
+        private static readonly string PingUrl = Environment.GetEnvironmentVariable("CYMENEX_ONLINE_PING_URL") ?? "http://ping-service.example:443/ping";
         private const int TimeoutMs = 8000;
 
         private static readonly object Sync = new object();
