@@ -142,7 +142,7 @@ namespace OnlineScanner.Core
             {
                 // anti-traversal: the resolved target must stay inside the install dir
                 string local = Path.GetFullPath(AppPaths.LocalPathFor(path));
-                string root = Path.GetFullPath(AppPaths.InstallDir).TrimEnd('\\') + "\\";
+                string root = Path.GetFullPath(AppPaths.InstallDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 bad = !local.StartsWith(root, StringComparison.OrdinalIgnoreCase);
             }
             if (bad) throw new UpdateException("Manifest zawiera niedozwolona sciezke: " + path);
@@ -264,7 +264,7 @@ namespace OnlineScanner.Core
             var orphans = new List<string>();
             foreach (string k in state.Keys) if (!keep.Contains(k)) orphans.Add(k);
 
-            string root = Path.GetFullPath(AppPaths.InstallDir).TrimEnd('\\');
+            string root = Path.GetFullPath(AppPaths.InstallDir).TrimEnd(Path.DirectorySeparatorChar);
             foreach (string rel in orphans)
             {
                 state.Remove(rel);
@@ -272,13 +272,13 @@ namespace OnlineScanner.Core
                 try
                 {
                     string local = Path.GetFullPath(AppPaths.LocalPathFor(rel));
-                    if (!local.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase)) continue;
+                    if (!local.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue;
                     TryDelete(local);
 
                     // Prune now-empty parent dirs, but never above the install dir.
                     string dir = Path.GetDirectoryName(local);
                     while (dir != null && dir.Length > root.Length
-                        && dir.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase)
+                        && dir.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
                         && Directory.Exists(dir) && !Directory.EnumerateFileSystemEntries(dir).GetEnumerator().MoveNext())
                     {
                         Directory.Delete(dir);

@@ -72,7 +72,7 @@ namespace OnlineScanner.UI
             else Navigate(new LicensePage());
         }
 
-        /// <summary>Po akceptacji licencji: instalacja w katalogu programu, potem ekran główny.</summary>
+        /// <summary>Po akceptacji licencji: instalacja w katalogu programu, aktualizacja, potem ekran główny.</summary>
         public void AfterLicense()
         {
             try
@@ -91,7 +91,7 @@ namespace OnlineScanner.UI
                 Close();
                 return;
             }
-            Navigate(new HomePage());
+            Navigate(new UpdatePage());
         }
 
         /// <summary>Zastępuje bieżący ekran nowym (stary jest zwalniany).</summary>
