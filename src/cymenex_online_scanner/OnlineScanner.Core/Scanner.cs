@@ -48,13 +48,59 @@ namespace OnlineScanner.Core
     // Silniki skanujące
     // -------------------------------------------------------------------------
 
+    // Silnik "Boruta" (boruta.exe w katalogu baz): jedno zapytanie "<ścieżka>\t<1|0>"
+    // na linię, jedna linia odpowiedzi (pusta = czysty, "!...!" = komunikat, inaczej nazwa zagrożenia).
     public sealed class EngineScanBackend : IScanBackend
     {
-        public int SuggestedConcurrency { get { return 0; } }
+        private readonly object _sync = new object();
+        private Process _engine;
 
-        public void Initialize(string basesDir) { }
-        public ScanFinding Scan(CollectedItem item, CancellationToken ct) { return null; }
-        public void Shutdown() { }
+        public int SuggestedConcurrency { get { return 1; } }
+
+        public void Initialize(string basesDir)
+        {
+            string exe = System.IO.Path.Combine(basesDir, "boruta.exe");
+            if (!File.Exists(exe)) throw new FileNotFoundException("Brak silnika skanujacego", exe);
+            _engine = Process.Start(new ProcessStartInfo(exe, "\"" + basesDir + "\"")
+            {
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            });
+        }
+
+        public ScanFinding Scan(CollectedItem item, CancellationToken ct)
+        {
+            string reply;
+            lock (_sync)
+            {
+                // 0 = bez sprawdzania w chmurze.
+                _engine.StandardInput.WriteLine(item.Path + "\t" + (CloudPolicy.SkipCloud(item.Path) ? "0" : "1"));
+                _engine.StandardInput.Flush();
+                reply = _engine.StandardOutput.ReadLine();
+            }
+            if (Protocol.IsClean(reply)) return null;
+            if (Protocol.IsError(reply))
+            {
+                Logger.Warn("Silnik: " + item.Path + " " + reply);
+                return null;
+            }
+            return new ScanFinding
+            {
+                Path = item.Path, ThreatName = reply, Verdict = Verdict.Infected,
+                Source = item.Source, Origin = item.Origin, Size = item.Size
+            };
+        }
+
+        public void Shutdown()
+        {
+            if (_engine == null) return;
+            _engine.StandardInput.Close();
+            _engine.WaitForExit();
+            _engine.Dispose();
+            _engine = null;
+        }
     }
 
     // Symulacja do testów logiki i UI bez załadowanych silników.
