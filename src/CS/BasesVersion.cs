@@ -28,7 +28,7 @@ namespace OnlineScanner.Core
             try
             {
                 byte[] data = Http.GetBytes(BrandProfile.Current.UpdateBaseUrl.TrimEnd('/') + "/index.json", CancellationToken.None);
-                var root = new JavaScriptSerializer().DeserializeObject(Encoding.UTF8.GetString(data)) as Dictionary<string, object>;
+                var root = new JavaScriptSerializer().DeserializeObject(Encoding.UTF8.GetString(UpdateService.StripBom(data))) as Dictionary<string, object>;
                 object raw;
                 var vars = root != null && root.TryGetValue("variants", out raw) ? raw as object[] : null;
                 foreach (object o in vars ?? new object[0])

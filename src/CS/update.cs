@@ -396,7 +396,7 @@ namespace OnlineScanner.Core
             return 0;
         }
 
-        private static byte[] StripBom(byte[] b)
+        internal static byte[] StripBom(byte[] b)
         {
             if (b.Length >= 3 && b[0] == 0xEF && b[1] == 0xBB && b[2] == 0xBF)
             {
