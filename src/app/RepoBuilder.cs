@@ -649,7 +649,7 @@ namespace OnlineScanner.Core
             foreach (Variant v in variants)
             {
                 bool changed = _added.Contains(v.Name + ".json") || _modified.Contains(v.Name + ".json");
-                _log.Line("  " + v.Name.PadRight(12) + v.Version + (changed ? "   (zmieniony)" : ""));
+                _log.Line("  " + v.Name.PadRight(12) + " " + v.Version + (changed ? "   (zmieniony)" : ""));
             }
 
             _log.Line("");

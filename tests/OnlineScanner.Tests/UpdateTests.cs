@@ -126,6 +126,32 @@ namespace OnlineScanner.Tests
         }
 
         [Fact]
+        public void UpdateStagesNewLauncherAndLeavesInstalledExe()
+        {
+            string staged = Path.Combine(AppPaths.StagingDir, "launcher.new.exe");
+            byte[] installed = File.Exists(AppPaths.InstalledExe) ? File.ReadAllBytes(AppPaths.InstalledExe) : null;
+            string content = "nowy program " + Guid.NewGuid().ToString("N");
+            using (var dir = new TempDir())
+            WithCleanInstall(() =>
+            {
+                try
+                {
+                    using (new RepoServer(RepoServer.Build(dir, "lanrotix.exe", content)))
+                    {
+                        UpdateResult result = new UpdateService().Run(null, CancellationToken.None);
+
+                        Assert.True(result.SelfUpdateRequired);
+                        Assert.Equal(staged, result.SelfUpdateStaged);
+                        Assert.Equal(content, File.ReadAllText(staged));
+                        if (installed == null) Assert.False(File.Exists(AppPaths.InstalledExe));
+                        else Assert.Equal(installed, File.ReadAllBytes(AppPaths.InstalledExe));
+                    }
+                }
+                finally { File.Delete(staged); }
+            });
+        }
+
+        [Fact]
         public void BasesVersionIsTheServedVersionAsADate()
         {
             using (var dir = new TempDir())
