@@ -176,7 +176,7 @@ namespace OnlineScanner.Core
         private string DownloadAndVerify(string baseUrl, ManifestFile f, CancellationToken ct)
         {
             string url = baseUrl + "/" + f.Blob.Replace('\\', '/');
-            string tmp = Path.Combine(AppPaths.StagingDir, f.Sha256 + ".part");
+            string tmp = Path.Combine(AppPaths.StagingDir, f.Sha256 + "-" + Guid.NewGuid().ToString("N") + ".part");
             TryDelete(tmp);
 
             bool gzip = string.Equals(f.Comp, "gzip", StringComparison.OrdinalIgnoreCase);
@@ -480,9 +480,10 @@ namespace OnlineScanner.Core
                 var resp = (HttpWebResponse)req.GetResponse();
                 if (resp.StatusCode != HttpStatusCode.OK)
                 {
+                    int status = (int)resp.StatusCode;
                     resp.Close();
                     reg.Dispose();
-                    throw new UpdateException("Serwer zwrocil " + (int)resp.StatusCode + " dla " + url);
+                    throw new UpdateException("Serwer zwrocil " + status + " dla " + url);
                 }
                 return new ResponseStream(resp, reg);
             }

@@ -107,8 +107,12 @@ namespace OnlineScanner.Core
             // Kazdy plik z src jest haszowany DOKLADNIE RAZ, nawet gdy nalezy do kilku wariantow.
             Dictionary<string, SourceFile> sources = new Dictionary<string, SourceFile>(StringComparer.OrdinalIgnoreCase);
             foreach (Variant v in variants)
-                foreach (SourceFile f in v.Files)
-                    if (!sources.ContainsKey(f.Full)) sources.Add(f.Full, f);
+                for (int i = 0; i < v.Files.Count; i++)
+                {
+                    SourceFile known;
+                    if (sources.TryGetValue(v.Files[i].Full, out known)) v.Files[i] = known;
+                    else sources.Add(v.Files[i].Full, v.Files[i]);
+                }
 
             _log.Line("Liczenie sum SHA-256: " + sources.Count + " plikow...");
             foreach (SourceFile s in sources.Values)

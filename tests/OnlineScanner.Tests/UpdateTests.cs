@@ -15,6 +15,7 @@ namespace OnlineScanner.Tests
             using (var dir = new TempDir())
             {
                 dir.Write("src/renmerio/64/engine.bin", "silnik");
+                dir.Write("src/renmerio/32/engine.bin", "silnik32");
                 dir.Write("src/renmerio/common/bases/main.sig", new string('x', 4000));
                 string src = Path.Combine(dir.Path, "src"), repo = Path.Combine(dir.Path, "repo");
 
@@ -24,8 +25,10 @@ namespace OnlineScanner.Tests
                 string manifest = File.ReadAllText(Path.Combine(repo, "renmerio-x64.json"));
                 Assert.Contains("\"path\": \"bases/main.sig\"", manifest);
                 Assert.Contains("\"comp\": \"gzip\"", manifest);
-                Assert.Equal(2, Directory.GetFiles(Path.Combine(repo, "blobs")).Length);
+                Assert.Equal(3, Directory.GetFiles(Path.Combine(repo, "blobs")).Length);
                 Assert.Contains("renmerio-x64", File.ReadAllText(Path.Combine(repo, "index.json")));
+                string CommonLine(string name) => File.ReadAllLines(Path.Combine(repo, name)).Single(l => l.Contains("bases/main.sig"));
+                Assert.Equal(CommonLine("renmerio-x64.json"), CommonLine("renmerio-x86.json"));
 
                 var again = new RepoLog();
                 Assert.True(new RepoBuilder(again).Run(src, repo));
@@ -71,20 +74,22 @@ namespace OnlineScanner.Tests
             using (var dir = new TempDir())
             WithCleanInstall(() =>
             {
-                string repo = RepoServer.Build(dir, "osc-test/a.txt", "pierwszy", "osc-test/sub/b.txt", new string('b', 3000));
+                string repo = RepoServer.Build(dir, "osc-test/a.txt", "pierwszy", "osc-test/sub/b.txt", new string('b', 3000),
+                    "osc-test/kopia.txt", "pierwszy");
                 using (new RepoServer(repo))
                 {
                     UpdateResult first = new UpdateService().Run(null, CancellationToken.None);
 
-                    Assert.Equal(2, first.Downloaded);
+                    Assert.Equal(3, first.Downloaded);
                     Assert.Equal(DateTime.Today, first.BasesDate);
                     Assert.Equal("pierwszy", File.ReadAllText(AppPaths.LocalPathFor("osc-test/a.txt")));
+                    Assert.Equal("pierwszy", File.ReadAllText(AppPaths.LocalPathFor("osc-test/kopia.txt")));
                     Assert.Equal(new string('b', 3000), File.ReadAllText(AppPaths.LocalPathFor("osc-test/sub/b.txt")));
                     Assert.Contains("\"path\": \"osc-test/sub/b.txt\"", File.ReadAllText(AppPaths.StateFile));
 
                     UpdateResult second = new UpdateService().Run(null, CancellationToken.None);
                     Assert.Equal(0, second.Downloaded);
-                    Assert.Equal(2, second.UpToDate);
+                    Assert.Equal(3, second.UpToDate);
                     Assert.False(second.SelfUpdateRequired);
                 }
             });

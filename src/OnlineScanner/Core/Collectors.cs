@@ -72,8 +72,9 @@ namespace OnlineScanner.Core
                             if (string.IsNullOrEmpty(img)) continue;
                             string exe = CollectUtil.ExtractExePath(img);
                             if (exe != null && exe.StartsWith(@"\??\")) exe = exe.Substring(4);
+                            if (exe != null && exe.StartsWith(@"\SystemRoot\", StringComparison.OrdinalIgnoreCase)) exe = exe.Substring(12);
                             if (exe != null && !Path.IsPathRooted(exe))
-                                exe = Path.Combine(Environment.SystemDirectory, exe);
+                                exe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), exe);
                             int type = Convert.ToInt32(k.GetValue("Type", 0));
                             var src = (type == 1 || type == 2) ? ArtifactSource.Driver : ArtifactSource.Service;
                             var item = CollectUtil.Make(exe, src, name);

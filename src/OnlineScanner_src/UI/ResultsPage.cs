@@ -115,6 +115,10 @@ namespace OnlineScanner.UI
                 {
                     _cleaning = false;
                     _continue.Enabled = true;
+                    if (t.IsFaulted)
+                    {
+                        Logger.Error("Usuwanie zagrozen nie powiodlo sie", t.Exception.GetBaseException());
+                    }
                     if (IsDisposed)
                     {
                         return;
@@ -122,6 +126,10 @@ namespace OnlineScanner.UI
                     var res = t.IsFaulted ? new Remediator.Outcome() : t.Result;
                     foreach (var f in selected)
                     {
+                        if (t.IsFaulted || res.FailedFindings.Contains(f))
+                        {
+                            continue;
+                        }
                         _list.Items.Remove(f);
                     }
                     _list.SetItems(new System.Collections.Generic.List<ScanFinding>(_list.Items));

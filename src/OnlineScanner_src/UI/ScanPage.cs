@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using OnlineScanner.Branding;
 using OnlineScanner.Core;
 
 namespace OnlineScanner.UI
@@ -77,8 +78,16 @@ namespace OnlineScanner.UI
                 .ContinueWith(t =>
                 {
                     _sw.Stop();
-                    if (IsDisposed || Shell == null || t.IsFaulted)
+                    if (IsDisposed || Shell == null)
                     {
+                        return;
+                    }
+                    if (t.IsFaulted)
+                    {
+                        Logger.Error("Skanowanie nie powiodlo sie", t.Exception.GetBaseException());
+                        var shell = Shell;
+                        shell.Navigate(new HomePage());
+                        shell.SetStatus(S.ScanFailed);
                         return;
                     }
                     if (t.IsCanceled)

@@ -20,6 +20,7 @@ namespace OnlineScanner.Core
             public int Succeeded;
             public int Failed;
             public int ScheduledReboot;
+            public readonly List<ScanFinding> FailedFindings = new List<ScanFinding>();
             public bool RestartRequired { get { return ScheduledReboot > 0; } }
         }
 
@@ -45,7 +46,7 @@ namespace OnlineScanner.Core
                 {
                     case Result.Done: outcome.Succeeded++; break;
                     case Result.Scheduled: outcome.ScheduledReboot++; break;
-                    default: outcome.Failed++; break;
+                    default: outcome.Failed++; outcome.FailedFindings.Add(f); break;
                 }
             }
             return outcome;

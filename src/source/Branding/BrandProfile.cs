@@ -146,6 +146,7 @@ namespace OnlineScanner.Branding
         public const string ScanStopping = "Trwa zatrzymywanie skanowania…";
         public const string ScanStoppingButton = "Zatrzymywanie…";
         public const string ScanCurrent = "Sprawdzany plik";
+        public const string ScanFailed = "Nie udało się przeprowadzić skanowania. Spróbuj ponownie.";
 
         // --- Ekran wyników ---
         public const string ResultCleanTitle = "Nie znaleziono zagrożeń";

@@ -41,7 +41,8 @@ namespace OnlineScanner.UI
             Padding = new Padding(0, _titleH, 0, _statusH);
             var asm = Assembly.GetExecutingAssembly();
             using (var s = asm.GetManifestResourceStream(BrandProfile.Current.IconResource)) Icon = new Icon(s);
-            using (var s = asm.GetManifestResourceStream(BrandProfile.Current.LogoResource)) _logo = new Bitmap(Image.FromStream(s));
+            using (var s = asm.GetManifestResourceStream(BrandProfile.Current.LogoResource))
+            using (var img = Image.FromStream(s)) _logo = new Bitmap(img);
 
             TitleButton(_close, Glyph.Close, S.Close, 1).Click += (s, e) => Close();
             TitleButton(_min, Glyph.Minimize, S.Minimize, 2).Click += (s, e) => WindowState = FormWindowState.Minimized;
