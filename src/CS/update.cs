@@ -62,7 +62,7 @@ namespace OnlineScanner.Core
                 ManifestFile f = pending[i];
                 int percent = 10 + (int)(60.0 * doneBytes / Math.Max(1L, totalBytes));
                 Report(progress, UpdatePhase.DownloadingPackage, FileLabel(f.Path), percent);
-                string tmp = DownloadAndVerify(baseUrl, f, ct);
+                string tmp = DownloadAndVerify(baseUrl, f, i, ct);
                 staged[f.Path] = tmp;
                 doneBytes += f.Size;
                 result.Downloaded++;
@@ -173,10 +173,10 @@ namespace OnlineScanner.Core
             return false;
         }
 
-        private string DownloadAndVerify(string baseUrl, ManifestFile f, CancellationToken ct)
+        private string DownloadAndVerify(string baseUrl, ManifestFile f, int index, CancellationToken ct)
         {
             string url = baseUrl + "/" + f.Blob.Replace('\\', '/');
-            string tmp = Path.Combine(AppPaths.StagingDir, f.Sha256 + "-" + Guid.NewGuid().ToString("N") + ".part");
+            string tmp = Path.Combine(AppPaths.StagingDir, f.Sha256 + "." + index + ".part");
             TryDelete(tmp);
 
             bool gzip = string.Equals(f.Comp, "gzip", StringComparison.OrdinalIgnoreCase);
