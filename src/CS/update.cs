@@ -492,7 +492,12 @@ namespace OnlineScanner.Core
                 reg.Dispose();
                 if (ct.IsCancellationRequested) throw new OperationCanceledException();
                 var r = wex.Response as HttpWebResponse;
-                if (r != null) throw new UpdateException("Blad pobierania (" + (int)r.StatusCode + "): " + url);
+                if (r != null)
+                {
+                    int status = (int)r.StatusCode;
+                    r.Close();
+                    throw new UpdateException("Blad pobierania (" + status + "): " + url);
+                }
                 throw new UpdateException("Brak polaczenia z serwerem aktualizacji.");
             }
             catch

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using OnlineScanner.Branding;
 using OnlineScanner.Core;
 
 namespace OnlineScanner.UI
@@ -62,8 +63,16 @@ namespace OnlineScanner.UI
                 new ArtifactHarvester().Harvest(_collectors ?? ArtifactHarvester.DefaultCollectors(), null, ct), ct)
                 .ContinueWith(t =>
                 {
-                    if (IsDisposed || Shell == null || t.IsCanceled || t.IsFaulted)
+                    if (IsDisposed || Shell == null || t.IsCanceled)
                     {
+                        return;
+                    }
+                    if (t.IsFaulted)
+                    {
+                        Logger.Error("Przygotowanie skanowania nie powiodlo sie", t.Exception.GetBaseException());
+                        var shell = Shell;
+                        shell.Navigate(new HomePage());
+                        shell.SetStatus(S.ScanFailed);
                         return;
                     }
                     Session.Items = t.Result;
