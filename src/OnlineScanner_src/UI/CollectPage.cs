@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using OnlineScanner.Branding;
 using OnlineScanner.Core;
 
 namespace OnlineScanner.UI
@@ -69,10 +68,7 @@ namespace OnlineScanner.UI
                     }
                     if (t.IsFaulted)
                     {
-                        Logger.Error("Przygotowanie skanowania nie powiodlo sie", t.Exception.GetBaseException());
-                        var shell = Shell;
-                        shell.Navigate(new HomePage());
-                        shell.SetStatus(S.ScanFailed);
+                        ReturnHomeAfterFailure("Przygotowanie skanowania nie powiodlo sie", t.Exception);
                         return;
                     }
                     Session.Items = t.Result;

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using OnlineScanner.Branding;
 using OnlineScanner.Core;
 
 namespace OnlineScanner.UI
@@ -84,10 +83,7 @@ namespace OnlineScanner.UI
                     }
                     if (t.IsFaulted)
                     {
-                        Logger.Error("Skanowanie nie powiodlo sie", t.Exception.GetBaseException());
-                        var shell = Shell;
-                        shell.Navigate(new HomePage());
-                        shell.SetStatus(S.ScanFailed);
+                        ReturnHomeAfterFailure("Skanowanie nie powiodlo sie", t.Exception);
                         return;
                     }
                     if (t.IsCanceled)

@@ -13,6 +13,15 @@ namespace OnlineScanner.UI
         public MainForm Shell { get { return FindForm() as MainForm; } }
 
         public virtual void OnEntered() { }
+
+        /// <summary>Zapisuje błąd w logu i wraca do ekranu głównego z komunikatem o nieudanym skanowaniu.</summary>
+        protected void ReturnHomeAfterFailure(string what, Exception error)
+        {
+            Logger.Error(what, error.GetBaseException());
+            var shell = Shell; // po Navigate ta strona jest już zamknięta
+            shell.Navigate(new HomePage());
+            shell.SetStatus(S.ScanFailed); // po OnEntered ekranu głównego, który ustawia własny stan
+        }
     }
 
     /// <summary>Główne okno: bez ramki, z własnym paskiem tytułu i linią stanu.</summary>
